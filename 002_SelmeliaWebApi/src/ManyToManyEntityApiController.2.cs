@@ -27,7 +27,7 @@ namespace Selmelia.WebApi
 
         public virtual async Task<ICollection<TResponse>> Get(int targetId, string filter = null, string orderby = null, int top = -1, int skip = -1, string include = null, bool distint = false)
         {
-            return await ExpressionBuilder.Map(bu.Query(targetId, null, distint ? TargetOperation.Commom : TargetOperation.Any), eb, filter, orderby, top, skip, include).ToListAsync();
+            return await ExpressionBuilder.Map(bu.Query(targetId, null, distint ? TargetOperation.Distinct : TargetOperation.All), eb, filter, orderby, top, skip, include).ToListAsync();
         }
 
         public virtual async Task<HttpResponseMessage> Post(int targetId, [FromBody] TEntity value)
@@ -53,13 +53,13 @@ namespace Selmelia.WebApi
         [HttpGet]
         public virtual async Task<int> Count(int targetId, string filter = null, bool distint = false)
         {
-            return await bu.Query(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>), distint ? TargetOperation.Commom : TargetOperation.Any).CountAsync();
+            return await bu.Query(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>), distint ? TargetOperation.Distinct : TargetOperation.All).CountAsync();
         }
 
         [HttpGet]
         public virtual async Task<TResponse> Find(int targetId, string filter, string include = null)
         {
-            return await ExpressionBuilder.Map(bu.Query(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>), TargetOperation.Any), eb, (string)null, (string)null, -1, -1, include).FirstOrDefaultAsync();
+            return await ExpressionBuilder.Map(bu.Query(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>), TargetOperation.All), eb, (string)null, (string)null, -1, -1, include).FirstOrDefaultAsync();
         }
     }
 }

@@ -1,0 +1,8 @@
+namespace Selmelia.WebApi
+{
+    public enum TargetOperation
+    {
+        All,
+        Distinct
+    }
+}
