@@ -2,6 +2,7 @@ using Shop;
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Web.Http;
 
 /// <summary>
@@ -24,6 +25,11 @@ public abstract class ShopTest : IDisposable
         }
         WebApiConfig.Register(Config);
         Client = new HttpClient(new HttpServer(Config)) { BaseAddress = new Uri("http://localhost/api/") };
+    }
+
+    protected static async Task<T> Read<T>(Task<HttpResponseMessage> response)
+    {
+        return await (await response).Content.ReadAsAsync<T>();
     }
 
     public void Dispose()
