@@ -27,7 +27,7 @@ namespace Selmelia.WebApi
 
         public virtual async Task<ICollection<TResponse>> Get(int targetId, string filter = null, string orderby = null, int top = -1, int skip = -1, string include = null, bool distint = false)
         {
-            return await ExpressionBuilder.Map(bu.Query(targetId, null, distint ? TargetOperation.Distinct : TargetOperation.All), eb, filter, orderby, top, skip, include).ToListAsync();
+            return await ExpressionBuilder.Map(bu.Query(targetId, null, distint ? TargetOperation.Distinct : TargetOperation.All), eb, filter, orderby, skip, top, include).ToListAsync();
         }
 
         public virtual async Task<HttpResponseMessage> Post(int targetId, [FromBody] TEntity value)

@@ -34,7 +34,7 @@ namespace Selmelia.WebApi
         {
             var op = distint ? TargetOperation.Distinct : TargetOperation.All;
             var includeExpression = include != null ? (Expression<Func<TEntity, object>>[])eb.Include(include) : null;
-            var list = await Parsing.ExpressionBuilder.Map<TEntity>(bu.Query(targetId, null, op, includeExpression), eb, filter, orderby, top, skip).ToListAsync();
+            var list = await Parsing.ExpressionBuilder.Map<TEntity>(bu.Query(targetId, null, op, includeExpression), eb, filter, orderby, skip, top).ToListAsync();
             return list;
         }
         public virtual async Task<HttpResponseMessage> Post(int targetId, [FromBody]TEntity value)
@@ -45,7 +45,7 @@ namespace Selmelia.WebApi
             }
             var result = await EntityService.AddAsync(bu, targetId, value);
             int id = (int)Keys[0].GetValue(value);
-            return Request.CreateResponse(HttpStatusCode.OK, await Get(id));
+            return Request.CreateResponse(HttpStatusCode.OK, await Find(targetId, $"{Keys[0].Name} = {id}"));
         }
 
         public virtual async Task<int> Delete(int targetId, string filter = null)
