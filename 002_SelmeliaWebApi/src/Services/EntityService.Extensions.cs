@@ -4,6 +4,7 @@ using Selmelia.WebApi.Validation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -38,7 +39,7 @@ namespace Selmelia.WebApi
         /// </summary>
         public static async Task<int> DeleteAsync<TEntity>(this IEntityService<TEntity> service, IQueryable<TEntity> query) where TEntity : class
         {
-            List<TEntity> entities = query.ToList();
+            List<TEntity> entities = await query.ToListAsync();
             service.UnitOfWork.GetRepository<TEntity>().Delete(entities);
             await service.UnitOfWork.SaveChangesAsync();
             return entities.Count;

@@ -1,6 +1,7 @@
 using Selmelia.Data;
-using Selmelia.Parsing;
 using System;
+using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -39,7 +40,7 @@ namespace Selmelia.WebApi
         public virtual IQueryable<TEntity> Query(int targetId, Expression<Func<TEntity, bool>> filter, TargetOperation operation, Expression<Func<TEntity, object>>[] include = null)
         {
             ParameterExpression relation = Expression.Parameter(typeof(TRelation), "x");
-            var collection = Expression.Lambda<Func<TRelation, System.Collections.Generic.IEnumerable<TEntity>>>(Expression.Property(relation, EntityService.Collection<TRelation, TEntity>()), relation);
+            var collection = Expression.Lambda<Func<TRelation, IEnumerable<TEntity>>>(Expression.Property(relation, EntityService.Collection<TRelation, TEntity>()), relation);
 
             IQueryable<TEntity> query = UnitOfWork.GetRepository<TRelation>().Query().Where(EntityService.Target<TRelation>(targetId)).SelectMany(collection);
             if (filter != null)
@@ -52,7 +53,7 @@ namespace Selmelia.WebApi
             }
             if (include != null)
             {
-                query = include.Aggregate(query, (a, b) => System.Data.Entity.QueryableExtensions.Include(a, b));
+                query = include.Aggregate(query, (a, b) => a.Include(b));
             }
             return query;
         }
