@@ -92,10 +92,6 @@ namespace Selmelia.WebApi
         {
             PropertyInfo collection = Collection<TRelation, TEntity>();
             TRelation target = service.UnitOfWork.GetRepository<TRelation>().Find(Target<TRelation>(targetId), new ExpressionBuilder<TRelation>("x", null).Include(collection.Name));
-            if (target == null)
-            {
-                throw new KeyNotFoundException($"{typeof(TRelation).Name} {targetId} not found");
-            }
             return (ICollection<TEntity>)collection.GetValue(target);
         }
 
