@@ -126,6 +126,22 @@ public class EntityApiTests : ShopTest
         Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync("Nothing/Get")).StatusCode);
         Assert.Equal("pong", await Read<string>(Client.GetAsync("Ping/Get")));
     }
+
+    [Fact]
+    public async Task Requests_at_the_same_time_all_find_their_controller()
+    {
+        // a new configuration each round, so the first requests meet empty caches together
+        for (int round = 0; round < 20; round++)
+        {
+            var config = new HttpConfiguration();
+            WebApiConfig.Register(config);
+            using (var client = new HttpClient(new HttpServer(config)) { BaseAddress = Client.BaseAddress })
+            {
+                var responses = await Task.WhenAll(Enumerable.Range(0, 8).Select(x => Task.Run(() => client.GetAsync("Tag/Count"))));
+                Assert.All(responses, x => Assert.Equal(HttpStatusCode.OK, x.StatusCode));
+            }
+        }
+    }
 }
 
 public class PingController : ApiController

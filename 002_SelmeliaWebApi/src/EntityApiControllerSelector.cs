@@ -1,5 +1,6 @@
 using Selmelia.Parsing;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -25,7 +26,7 @@ namespace Selmelia.WebApi
 
         public IHttpControllerSelector PreviousSelector { get; set; }
 
-        private Dictionary<string, Type> typesCache = new Dictionary<string, Type>();
+        private ConcurrentDictionary<string, Type> typesCache = new ConcurrentDictionary<string, Type>();
 
         public EntityApiControllerSelector(HttpConfiguration configuration)
         {
@@ -138,7 +139,7 @@ namespace Selmelia.WebApi
                 }
                 if (type != null)
                 {
-                    typesCache.Add(name, type);
+                    typesCache.TryAdd(name, type);
                 }
             }
             return type;

@@ -1,12 +1,12 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Selmelia.Data;
 
 namespace Selmelia.WebApi
 {
     public class EntityControllerResolver : ITypeResolver
     {
-        Dictionary<Type, Type> mappings = new Dictionary<Type, Type>();
+        ConcurrentDictionary<Type, Type> mappings = new ConcurrentDictionary<Type, Type>();
 
         LifeType lifeType = LifeType.LifetimeScope;
         public EntityControllerResolver(LifeType lifeType)
@@ -42,7 +42,7 @@ namespace Selmelia.WebApi
                         implementer = typeof(EntityApiController<,>).MakeGenericType(typeArguments);
                     }
 
-                    mappings.Add(contract, implementer);
+                    mappings.TryAdd(contract, implementer);
                 }
                 else if (genericTypeDef == typeof(IManyToManyApiController<,,>)
                     || genericTypeDef == typeof(IManyToManyApiController<,>))
@@ -58,7 +58,7 @@ namespace Selmelia.WebApi
                         implementer = typeof(ManyToManyEntityApiController<,,>).MakeGenericType(typeArguments);
                     }
 
-                    mappings.Add(contract, implementer);
+                    mappings.TryAdd(contract, implementer);
                 }
             }
 
