@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
@@ -126,6 +127,20 @@ public class UnitOfWorkTests : ShopTest
             Product apple = db.Products.Single();
             Assert.Equal(4, apple.Price);
             Assert.Equal(0, apple.Version);
+        }
+
+        // a row that another client deleted conflicts at every attempt: the last conflict is thrown
+        using (var unitOfWork = new UnitOfWork(new ShopContext()))
+        {
+            Product apple = unitOfWork.GetRepository<Product>().Find(1);
+            using (var db = new ShopContext())
+            {
+                db.Products.Remove(db.Products.Find(apple.Id));
+                db.SaveChanges();
+            }
+            apple.Price = 5;
+            Assert.Throws<DbUpdateConcurrencyException>(() => unitOfWork.SaveChanges());
+            await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => unitOfWork.SaveChangesAsync());
         }
     }
 

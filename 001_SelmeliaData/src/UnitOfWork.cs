@@ -71,7 +71,7 @@ namespace Selmelia.Data
             {
                 throw new InvalidOperationException("Operation not valid for a disposed object");
             }
-            // Up to 5 save attempts in total; each conflict spends one.
+            // Up to 5 save attempts in total; each conflict spends one, and the last one is thrown.
             var retries = 5;
 
             while (retries > 0)
@@ -95,11 +95,14 @@ namespace Selmelia.Data
                     }
 
                     retries--;
+                    if (retries == 0)
+                    {
+                        throw;
+                    }
                 }
             }
 
-            // Reached only after all 5 attempts have hit conflicts, and it reports that no rows
-            // were written.
+            // Not reached: the conflict of the last attempt is thrown to the caller.
             return 0;
         }
 
@@ -127,6 +130,10 @@ namespace Selmelia.Data
                     }
 
                     retries--;
+                    if (retries == 0)
+                    {
+                        throw;
+                    }
                 }
             }
 
