@@ -146,7 +146,7 @@ namespace Selmelia.Data
             {
                 // Each key becomes a parameter name with a leading '@'; for example, the key "Id"
                 // gives "@Id".
-                SqlParameter[] pars = parameters.Select(x => new SqlParameter(string.Format("@{0}", x.Key), x.Value)).ToArray();
+                SqlParameter[] pars = parameters.Select(x => new SqlParameter(string.Format("@{0}", x.Key), x.Value ?? DBNull.Value)).ToArray();
 
                 // The command passes the parameters by position in enumeration order. With keys Id
                 // and Name, the text is "exec proc @Id, @Name".
@@ -185,7 +185,7 @@ namespace Selmelia.Data
                 for (int i = 0; i < pars.Length; i++)
                 {
                     var prop = properties[i];
-                    SqlParameter par = new SqlParameter(string.Format("@{0}", prop.Name), prop.GetValue(parameters));
+                    SqlParameter par = new SqlParameter(string.Format("@{0}", prop.Name), prop.GetValue(parameters) ?? DBNull.Value);
                     pars[i] = par;
 
                     if (i > 0)
@@ -207,7 +207,7 @@ namespace Selmelia.Data
         {
             if (parameters != null && parameters.Count > 0)
             {
-                SqlParameter[] pars = parameters.Select(x => new SqlParameter(string.Format("@{0}", x.Key), x.Value)).ToArray();
+                SqlParameter[] pars = parameters.Select(x => new SqlParameter(string.Format("@{0}", x.Key), x.Value ?? DBNull.Value)).ToArray();
 
                 StringBuilder builder = new StringBuilder(string.Format("exec {0} ", procedure));
 
@@ -242,7 +242,7 @@ namespace Selmelia.Data
                 for (int i = 0; i < pars.Length; i++)
                 {
                     var prop = properties[i];
-                    SqlParameter par = new SqlParameter(string.Format("@{0}", prop.Name), prop.GetValue(parameters));
+                    SqlParameter par = new SqlParameter(string.Format("@{0}", prop.Name), prop.GetValue(parameters) ?? DBNull.Value);
                     pars[i] = par;
 
                     if (i > 0)
