@@ -45,12 +45,12 @@ namespace Selmelia.Data
             }
 
             object obj;
-            // Repositories are cached by the entity's short type name, so each type gets one
+            // Repositories are cached by the entity's full type name, so each type gets one
             // instance per unit of work.
-            if (!this.maps.TryGetValue(typeof(TEntity).Name, out obj))
+            if (!this.maps.TryGetValue(typeof(TEntity).FullName, out obj))
             {
                 obj = this.CreateRepository<TEntity>();
-                this.maps.Add(typeof(TEntity).Name, obj);
+                this.maps.Add(typeof(TEntity).FullName, obj);
             }
 
             return (IRepository<TEntity>)obj;
