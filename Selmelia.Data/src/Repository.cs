@@ -1,4 +1,3 @@
-using Selmelia.Data;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -120,18 +119,18 @@ namespace Selmelia.Data
         /// </summary>
         public virtual bool Update(TEntity value)
         {
-            var entity = context.Entry<TEntity>(value);
-            if (entity.State == EntityState.Detached)
+            var entry = context.Entry<TEntity>(value);
+            if (entry.State == EntityState.Detached)
             {
                 this.dbSet.Attach(value);
                 // Attach sets Unchanged, so the state is raised afterwards to make every column
                 // part of the update.
-                entity.State = EntityState.Modified;
+                entry.State = EntityState.Modified;
                 return true;
             }
-            else if (entity.State == EntityState.Unchanged)
+            else if (entry.State == EntityState.Unchanged)
             {
-                entity.State = EntityState.Modified;
+                entry.State = EntityState.Modified;
                 return true;
             }
 

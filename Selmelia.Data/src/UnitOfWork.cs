@@ -19,7 +19,7 @@ namespace Selmelia.Data
         private DbContext dbContext;
         private bool disposedValue;
         private IServiceProvider serviceProvider;
-        private Dictionary<string, object> maps = new Dictionary<string, object>();
+        private Dictionary<string, object> repositories = new Dictionary<string, object>();
 
         public UnitOfWork(DbContext dbContext)
         {
@@ -44,16 +44,16 @@ namespace Selmelia.Data
                 throw new InvalidOperationException("Operation not valid for a disposed object");
             }
 
-            object obj;
+            object repository;
             // Repositories are cached by the entity's full type name, so each type gets one
             // instance per unit of work.
-            if (!this.maps.TryGetValue(typeof(TEntity).FullName, out obj))
+            if (!this.repositories.TryGetValue(typeof(TEntity).FullName, out repository))
             {
-                obj = this.CreateRepository<TEntity>();
-                this.maps.Add(typeof(TEntity).FullName, obj);
+                repository = this.CreateRepository<TEntity>();
+                this.repositories.Add(typeof(TEntity).FullName, repository);
             }
 
-            return (IRepository<TEntity>)obj;
+            return (IRepository<TEntity>)repository;
         }
 
         protected virtual IRepository<TEntity> CreateRepository<TEntity>() where TEntity : class
@@ -85,13 +85,13 @@ namespace Selmelia.Data
                     // Refreshing the original values from the database makes the next attempt
                     // compare against the current row, so the client's values are written over the
                     // newer row.
-                    var entity = ex.Entries.Single();
-                    var values = entity.GetDatabaseValues();
+                    var entry = ex.Entries.Single();
+                    var values = entry.GetDatabaseValues();
                     // A null result means the row no longer exists, so the original values stay as
                     // they were before the retry.
                     if (values != null)
                     {
-                        entity.OriginalValues.SetValues(values);
+                        entry.OriginalValues.SetValues(values);
                     }
 
                     retries--;
@@ -122,11 +122,11 @@ namespace Selmelia.Data
                 }
                 catch (DbUpdateConcurrencyException ex)
                 {
-                    var entity = ex.Entries.Single();
-                    var values = entity.GetDatabaseValues();
+                    var entry = ex.Entries.Single();
+                    var values = entry.GetDatabaseValues();
                     if (values != null)
                     {
-                        entity.OriginalValues.SetValues(values);
+                        entry.OriginalValues.SetValues(values);
                     }
 
                     retries--;
@@ -176,7 +176,7 @@ namespace Selmelia.Data
             {
                 // Public instance properties of the object become parameters, so an anonymous
                 // object such as new { Id = 1 } gives "exec proc @Id".
-                System.Reflection.PropertyInfo[] properties = parameters.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+                PropertyInfo[] properties = parameters.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
 
                 StringBuilder builder = new StringBuilder("exec " + procedure + " ");
 
@@ -233,7 +233,7 @@ namespace Selmelia.Data
         {
             if (parameters != null)
             {
-                System.Reflection.PropertyInfo[] properties = parameters.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+                PropertyInfo[] properties = parameters.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
 
                 StringBuilder builder = new StringBuilder("exec " + procedure + " ");
 
@@ -268,7 +268,7 @@ namespace Selmelia.Data
                     // The context is disposed here, so repositories already handed out can no
                     // longer query or save.
                     this.dbContext.Dispose();
-                    this.maps.Clear();
+                    this.repositories.Clear();
                 }
 
                 this.disposedValue = true;
