@@ -17,23 +17,23 @@ namespace Selmelia.WebApi
 {
     public class EntityApiController<TEntity, TResponse> : ApiController, IEntityApiController<TEntity, TResponse> where TEntity : class where TResponse : class 
     {
-        private IEntityService<TEntity> bu;
-        private ExpressionBuilder<TEntity, TResponse> eb;
+        private IEntityService<TEntity> entityService;
+        private ExpressionBuilder<TEntity, TResponse> builder;
 
-        public EntityApiController(IEntityService<TEntity> bu)
+        public EntityApiController(IEntityService<TEntity> entityService)
         {
-            this.bu = bu;
-            eb = new ExpressionBuilder<TEntity, TResponse>("x", null);
+            this.entityService = entityService;
+            builder = new ExpressionBuilder<TEntity, TResponse>("x", null);
         }
 
-        private System.Reflection.PropertyInfo[] Keys
+        private PropertyInfo[] Keys
         {
             get { return typeof(TEntity).GetProperties().Where(x => x.GetCustomAttribute<KeyAttribute>() != null).ToArray(); }
         }
 
         public virtual async Task<ICollection<TResponse>> Get(string filter = null, string orderby = null, int top = -1, int skip = -1, string include = null)
         {
-            return await Parsing.ExpressionBuilder.Map(bu.Query(), eb, filter, orderby, skip, top, include).ToListAsync();
+            return await Parsing.ExpressionBuilder.Map(entityService.Query(), builder, filter, orderby, skip, top, include).ToListAsync();
         }
 
         public virtual async Task<TResponse> Get(int id, string include = null)
@@ -43,52 +43,48 @@ namespace Selmelia.WebApi
             {
                 throw new InvalidOperationException(string.Format("keys not defined for {0}", typeof(TEntity).Name));
             }
-            var response = await bu.Query().Map(eb, string.Format("{0} = {1}", keys[0].Name, id), top: 1, include: include).FirstOrDefaultAsync();
-            return response;
+            return await entityService.Query().Map(builder, string.Format("{0} = {1}", keys[0].Name, id), top: 1, include: include).FirstOrDefaultAsync();
         }
         
         public virtual async Task<HttpResponseMessage> Post([FromBody]TEntity value)
         {
-            await EntityService.CreateAsync(bu, value);
+            await EntityService.CreateAsync(entityService, value);
 
             return Request.CreateResponse(HttpStatusCode.OK, value);
         }
 
         public virtual async Task<HttpResponseMessage> Put([FromBody]TEntity value)
         {
-            await EntityService.UpdateAsync(bu, value);
+            await EntityService.UpdateAsync(entityService, value);
 
             return Request.CreateResponse(HttpStatusCode.OK, true);
         }
 
         public virtual async Task<int> Delete(string filter = null)
         {
-            var queryable = bu.Query();
+            var queryable = entityService.Query();
             if (filter != null)
             {
-                queryable = queryable.Where(eb, filter);
+                queryable = queryable.Where(builder, filter);
             }
-            var response = await EntityService.DeleteAsync(bu, queryable);
-            return response;
+            return await EntityService.DeleteAsync(entityService, queryable);
         }
 
         [HttpGet]
         public virtual async Task<int> Count(string filter = null)
         {
-            var queryable = bu.Query();
+            var queryable = entityService.Query();
             if (filter != null)
             {
-                queryable = queryable.Where(eb, filter);
+                queryable = queryable.Where(builder, filter);
             }
-            var response = await queryable.CountAsync();
-            return response;
+            return await queryable.CountAsync();
         }
 
         [HttpGet]
         public virtual async Task<TResponse> Find(string filter, string include = null)
         {
-            var response = await bu.Query().Map(eb, filter, include: include).FirstOrDefaultAsync();
-            return response;
+            return await entityService.Query().Map(builder, filter, include: include).FirstOrDefaultAsync();
         }
     }
 }

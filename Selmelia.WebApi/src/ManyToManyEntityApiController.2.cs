@@ -15,19 +15,19 @@ namespace Selmelia.WebApi
 {
     public class ManyToManyEntityApiController<TRelation, TEntity, TResponse> : ApiController, IManyToManyApiController<TRelation, TEntity, TResponse> where TEntity : class where TRelation : class where TResponse : class
     {
-        private IEntityService<TRelation, TEntity> bu;
-        private ExpressionBuilder<TEntity, TResponse> eb;
-        public ManyToManyEntityApiController(IEntityService<TRelation, TEntity> bu)
+        private IEntityService<TRelation, TEntity> entityService;
+        private ExpressionBuilder<TEntity, TResponse> builder;
+        public ManyToManyEntityApiController(IEntityService<TRelation, TEntity> entityService)
         {
-            this.bu = bu;
-            this.eb = new ExpressionBuilder<TEntity, TResponse>("x", null);
+            this.entityService = entityService;
+            this.builder = new ExpressionBuilder<TEntity, TResponse>("x", null);
         }
 
         PropertyInfo[] Keys { get { return typeof(TEntity).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.GetCustomAttribute<KeyAttribute>() != null).ToArray(); } }
 
         public virtual async Task<ICollection<TResponse>> Get(int targetId, string filter = null, string orderby = null, int top = -1, int skip = -1, string include = null, bool distint = false)
         {
-            return await ExpressionBuilder.Map(bu.Query(targetId, null, distint ? TargetOperation.Distinct : TargetOperation.All), eb, filter, orderby, skip, top, include).ToListAsync();
+            return await ExpressionBuilder.Map(entityService.Query(targetId, null, distint ? TargetOperation.Distinct : TargetOperation.All), builder, filter, orderby, skip, top, include).ToListAsync();
         }
 
         public virtual async Task<HttpResponseMessage> Post(int targetId, [FromBody] TEntity value)
@@ -37,7 +37,7 @@ namespace Selmelia.WebApi
             if (keys.Length == 0)
                 throw new InvalidOperationException($"keys not defined for {typeof(TEntity).Name}");
 
-            var fk = await bu.AddAsync(targetId, value);
+            await entityService.AddAsync(targetId, value);
 
             var id = (int)keys[0].GetValue(value);
             var result = await Find(targetId, $"{keys[0].Name} = {id}");
@@ -47,19 +47,19 @@ namespace Selmelia.WebApi
 
         public virtual async Task<int> Delete(int targetId, string filter = null)
         {
-            return await bu.DeleteAsync(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>));
+            return await entityService.DeleteAsync(targetId, filter != null ? builder.Where(filter) : null);
         }
 
         [HttpGet]
         public virtual async Task<int> Count(int targetId, string filter = null, bool distint = false)
         {
-            return await bu.Query(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>), distint ? TargetOperation.Distinct : TargetOperation.All).CountAsync();
+            return await entityService.Query(targetId, filter != null ? builder.Where(filter) : null, distint ? TargetOperation.Distinct : TargetOperation.All).CountAsync();
         }
 
         [HttpGet]
         public virtual async Task<TResponse> Find(int targetId, string filter, string include = null)
         {
-            return await ExpressionBuilder.Map(bu.Query(targetId, filter != null ? eb.Where(filter) : default(System.Linq.Expressions.Expression<Func<TEntity, bool>>), TargetOperation.All), eb, (string)null, (string)null, -1, -1, include).FirstOrDefaultAsync();
+            return await ExpressionBuilder.Map(entityService.Query(targetId, filter != null ? builder.Where(filter) : null, TargetOperation.All), builder, null, null, -1, -1, include).FirstOrDefaultAsync();
         }
     }
 }
