@@ -33,12 +33,12 @@ namespace Selmelia.WebApi
             _config = configuration;
         }
 
-        public EntityApiControllerSelector(HttpConfiguration configuration, string modelNamespace, string responseNamespace, Assembly[] assemblies, IHttpControllerSelector previusSelector)
+        public EntityApiControllerSelector(HttpConfiguration configuration, string modelNamespace, string responseNamespace, Assembly[] assemblies, IHttpControllerSelector previousSelector)
         {
             _config = configuration;
             this.modelNamespace = modelNamespace;
             this.responseNamespace = responseNamespace;
-            this.PreviousSelector = previusSelector;
+            this.PreviousSelector = previousSelector;
             this.assemblies = assemblies;
         }
 
@@ -68,15 +68,15 @@ namespace Selmelia.WebApi
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
-            object o;
-            if (!routeData.Values.TryGetValue("controller", out o))
+            object controller;
+            if (!routeData.Values.TryGetValue("controller", out controller))
             {
                 throw new HttpResponseException(HttpStatusCode.NotFound);
             }
 
-            if (((string)o).Contains("__"))
+            if (((string)controller).Contains("__"))
             {
-                string[] relations = Regex.Split((string)o, "__");
+                string[] relations = Regex.Split((string)controller, "__");
                 Type right = ResolveType($"{modelNamespace}.{relations[0]}");
                 if (right == null)
                 {
@@ -88,29 +88,29 @@ namespace Selmelia.WebApi
                     throw new HttpResponseException(HttpStatusCode.NotFound);
                 }
 
-                Type relationType = responseNamespace != null ? ResolveType($"{responseNamespace}.{left.Name}Response") : null;
-                if (relationType != null)
+                Type responseType = responseNamespace != null ? ResolveType($"{responseNamespace}.{left.Name}Response") : null;
+                if (responseType != null)
                 {
-                    Type controllerType3 = typeof(IManyToManyApiController<,,>);
-                    controllerType3 = controllerType3.MakeGenericType(new Type[] { right, left, relationType });
-                    return new HttpControllerDescriptor(_config, controllerType3.Name, controllerType3);
+                    Type controllerType = typeof(IManyToManyApiController<,,>);
+                    controllerType = controllerType.MakeGenericType(new Type[] { right, left, responseType });
+                    return new HttpControllerDescriptor(_config, controllerType.Name, controllerType);
                 }
                 else
                 {
-                    Type controllerType2 = typeof(IManyToManyApiController<,>);
-                    controllerType2 = controllerType2.MakeGenericType(new Type[] { right, left });
-                    return new HttpControllerDescriptor(_config, controllerType2.Name, controllerType2);
+                    Type controllerType = typeof(IManyToManyApiController<,>);
+                    controllerType = controllerType.MakeGenericType(new Type[] { right, left });
+                    return new HttpControllerDescriptor(_config, controllerType.Name, controllerType);
                 }
             }
             else
             {
-                Type model = ResolveType($"{modelNamespace}.{o}");
+                Type model = ResolveType($"{modelNamespace}.{controller}");
                 if (model == null)
                 {
                     throw new HttpResponseException(HttpStatusCode.NotFound);
                 }
 
-                Type responseType = responseNamespace != null ? ResolveType($"{responseNamespace}.{o}Response") : null;
+                Type responseType = responseNamespace != null ? ResolveType($"{responseNamespace}.{controller}Response") : null;
                 if (responseType != null)
                 {
                     Type controllerType = typeof(IEntityApiController<,>);
