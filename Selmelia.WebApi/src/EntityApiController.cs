@@ -32,8 +32,7 @@ namespace Selmelia.WebApi
         public virtual async Task<ICollection<TEntity>> Get(string filter = null, string orderby = null, int top = -1, int skip = -1, string include = null)
         { 
             Expression<Func<TEntity, object>>[] includes = include != null ? builder.Include(include) : null;
-            List<TEntity> list = await ExpressionBuilder.Map(entityService.Query(includes), builder, filter, orderby, skip, top).ToListAsync();
-            return list;
+            return await ExpressionBuilder.Map(entityService.Query(includes), builder, filter, orderby, skip, top).ToListAsync();
         }
 
         public virtual async Task<TEntity> Get(int id, string include = null)
@@ -44,8 +43,7 @@ namespace Selmelia.WebApi
                 throw new InvalidOperationException($"keys not defined for {typeof(TEntity).Name}");
             }
             Expression<Func<TEntity, object>>[] includes = include != null ? builder.Include(include) : null;
-            TEntity value = await ExpressionBuilder.Map(entityService.Query(includes), builder, $"{keys[0].Name} = {id}", null, -1, 1).FirstOrDefaultAsync();
-            return value;
+            return await ExpressionBuilder.Map(entityService.Query(includes), builder, $"{keys[0].Name} = {id}", null, -1, 1).FirstOrDefaultAsync();
         }
 
         public virtual async Task<HttpResponseMessage> Post([FromBody] TEntity value)
@@ -85,8 +83,7 @@ namespace Selmelia.WebApi
         public virtual async Task<TEntity> Find(string filter, string include = null)
         {
             Expression<Func<TEntity, object>>[] includes = include != null ? builder.Include(include) : null;
-            TEntity value = await ExpressionBuilder.Map(entityService.Query(includes), builder, filter, null, -1, -1).FirstOrDefaultAsync();
-            return value;
+            return await ExpressionBuilder.Map(entityService.Query(includes), builder, filter, null, -1, -1).FirstOrDefaultAsync();
         }
     }
 }
